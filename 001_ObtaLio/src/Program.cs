@@ -104,6 +104,9 @@ namespace ObtaLio
                 }
             }
 
+            // Close the download session
+            HsDownload.HsDownloadDllCloseCs(session_id);
+
             // Cleanup the download library
             HsDownload.HsDownloadDllCleanupCs(0);
         }
