@@ -2,7 +2,7 @@
  *=
  *=  Stand-in for the native HsDownloadDll library, which can't be had here: a
  *=  small working replacement on libcurl that really downloads, with the five
- *=  calls that 002_HsDownloadDllCs/src/HsDownload.cs imports.
+ *=  calls that HsDownloadDllCs/src/HsDownload.cs imports.
  *=
  *============================================================================*/
 
