@@ -31,17 +31,16 @@ namespace ObtaLio
 
             // Exactly four arguments are required: url, local path, username, password. Any other
             // count prints usage and exits before the library is touched.
-            bool args_ok = (args.Length == 4);
-            if(!args_ok)
+            if(args.Length != 4)
             {
                 print_usage();
                 return;
             }
 
-            StringBuilder url = new System.Text.StringBuilder(args[0]);
-            StringBuilder local_path = new System.Text.StringBuilder(args[1]);
-            StringBuilder username = new System.Text.StringBuilder(args[2]);
-            StringBuilder password = new System.Text.StringBuilder(args[3]);
+            StringBuilder url = new StringBuilder(args[0]);
+            StringBuilder local_path = new StringBuilder(args[1]);
+            StringBuilder username = new StringBuilder(args[2]);
+            StringBuilder password = new StringBuilder(args[3]);
             // Capacity 256 sizes the buffer the status call fills.
             StringBuilder status_str = new StringBuilder(256);
 
